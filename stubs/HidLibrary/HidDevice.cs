@@ -1,0 +1,131 @@
+// Stand-in for the HidLibrary package's device: one handle on the simulated controller of
+// Controller.cs.
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace HidLibrary
+{
+    public class HidDevice : IDisposable
+    {
+        private readonly object monitorSync = new object();
+        private bool isOpen = false;
+        private Timer monitor;
+        private bool wasPluggedIn;
+
+        public event Action Inserted;
+        public event Action Removed;
+
+        public bool IsConnected
+        {
+            get { return Controller.PluggedIn; }
+        }
+
+        public void OpenDevice()
+        {
+            isOpen = true;
+        }
+
+        public void CloseDevice()
+        {
+            isOpen = false;
+        }
+
+        public void Dispose()
+        {
+            CloseDevice();
+        }
+
+        /// <summary>
+        /// While on, the plug state is polled and Removed or Inserted is raised when it changes.
+        /// </summary>
+        public bool MonitorDeviceEvents
+        {
+            get { return monitor != null; }
+            set
+            {
+                lock (monitorSync)
+                {
+                    if (value && monitor == null)
+                    {
+                        wasPluggedIn = IsConnected;
+                        monitor = new Timer(state => CheckPlug(), null, 0, 20);
+                    }
+                    else if (!value && monitor != null)
+                    {
+                        monitor.Dispose();
+                        monitor = null;
+                    }
+                }
+            }
+        }
+
+        private void CheckPlug()
+        {
+            lock (monitorSync)
+            {
+                if (monitor == null || IsConnected == wasPluggedIn)
+                {
+                    return;
+                }
+                wasPluggedIn = !wasPluggedIn;
+            }
+            if (wasPluggedIn)
+            {
+                Inserted?.Invoke();
+            }
+            else
+            {
+                Removed?.Invoke();
+            }
+        }
+
+        public void ReadReport(Action<HidReport> callback)
+        {
+            ReadReport(callback, 0);
+        }
+
+        /// <summary>
+        /// Completes a few milliseconds later on another thread with the next input report. A
+        /// read on a device that is closed, disposed or unplugged never completes.
+        /// </summary>
+        public void ReadReport(Action<HidReport> callback, int timeout)
+        {
+            Task.Run(async () =>
+            {
+                byte[] report = null;
+                while (report == null)
+                {
+                    await Task.Delay(4);
+                    if (!isOpen || !IsConnected)
+                    {
+                        return;
+                    }
+                    report = Controller.NextInputReport();
+                }
+                callback(new HidReport(report.Length, new HidDeviceData(report, HidDeviceData.ReadStatus.Success)));
+            });
+        }
+
+        public bool ReadFeatureData(out byte[] data, byte reportId)
+        {
+            return Controller.ReadFeatureReport(reportId, out data);
+        }
+
+        public bool WriteFeatureData(byte[] data)
+        {
+            Controller.WriteFeatureReport(data);
+            return true;
+        }
+
+        public Task<bool> WriteReportAsync(HidReport report, int timeout)
+        {
+            if (!isOpen || !IsConnected)
+            {
+                return Task.FromResult(false);
+            }
+            Controller.WriteOutputReport(report.GetBytes());
+            return Task.FromResult(true);
+        }
+    }
+}
