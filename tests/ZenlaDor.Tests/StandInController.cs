@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using VantageLibrary;
 using Xunit;
 
 // The stand-in controller is one device for the whole process, so tests take turns.
@@ -11,22 +12,21 @@ using Xunit;
 namespace ZenlaDor.Tests
 {
     /// <summary>
-    /// Points the stand-in controller at a fresh input file and log for each test, and unplugs
-    /// it afterwards.
+    /// Points the stand-in controller at one input file and log, and gives each test a fresh log
+    /// and no read chains left from earlier tests.
     /// </summary>
     public abstract class StandInController : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        private readonly string inputPath;
-        private readonly string logPath;
+        private static readonly string folder = Path.Combine(Path.GetTempPath(), "ZenlaDor.Tests");
+        private static readonly string inputPath = Path.Combine(folder, "sticks.txt");
+        private static readonly string logPath = Path.Combine(folder, "log.txt");
 
         protected StandInController()
         {
             Directory.CreateDirectory(folder);
-            inputPath = Path.Combine(folder, "sticks.txt");
-            logPath = Path.Combine(folder, "log.txt");
             Environment.SetEnvironmentVariable("VANTAGE_INPUT", inputPath);
             Environment.SetEnvironmentVariable("VANTAGE_LOG", logPath);
+            File.Delete(logPath);
         }
 
         /// <summary>
@@ -66,11 +66,18 @@ namespace ZenlaDor.Tests
             }
         }
 
+        /// <summary>
+        /// Every controller shares one device handle, and every device keeps watching the plug.
+        /// A controller made while unplugged clears the handle, so each read chain ends; the
+        /// devices then see the controller plugged in again while no handle can be rearmed.
+        /// </summary>
         public void Dispose()
         {
             Unplug();
+            new VantageController();
             Thread.Sleep(50);
-            Directory.Delete(folder, true);
+            Hold("127 127 127 127");
+            Thread.Sleep(50);
         }
     }
 }

@@ -59,6 +59,7 @@ namespace ZenlaDor.Tests
         [Fact]
         public void SendFeatureWritesAReportThatReadsBack()
         {
+            Unplug();
             VantageController absent = new VantageController();
             byte[] request = { 0x30 };
             Assert.False(absent.SendFeature(new byte[] { 0x30, 1 }));
@@ -123,6 +124,7 @@ namespace ZenlaDor.Tests
         [Fact]
         public void ReOpenFindsTheControllerOncePluggedIn()
         {
+            Unplug();
             VantageController controller = new VantageController();
             byte leftX = 0;
             controller.OnButtonChanged += (sender, args) => leftX = args.Buttons.LeftStickX;
