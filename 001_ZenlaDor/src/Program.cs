@@ -54,8 +54,18 @@ namespace ZenlaDor
 
             ThumbstickUpdaterThread.UpdaterState? state = null;
             string printed = "";
-            while (state != ThumbstickUpdaterThread.UpdaterState.Complete)
+            while (true)
             {
+                // Checked before each step, so a change made by a command is shown too.
+                if (state != updater.getCurrentState())
+                {
+                    state = updater.getCurrentState();
+                    Console.WriteLine("State: " + state);
+                }
+                if (state == ThumbstickUpdaterThread.UpdaterState.Complete)
+                {
+                    return 0;
+                }
                 if (quit)
                 {
                     return 1;
@@ -66,14 +76,8 @@ namespace ZenlaDor
                     Console.WriteLine(result);
                     printed = result;
                 }
-                if (state != updater.getCurrentState())
-                {
-                    state = updater.getCurrentState();
-                    Console.WriteLine("State: " + state);
-                }
                 Thread.Sleep(1);
             }
-            return 0;
         }
     }
 }
