@@ -134,7 +134,8 @@ namespace ZenlaDor.Tests
             Hold("27 127 180 127", "227 127 100 127");
             DateTime moved = DateTime.Now;
             RunUntil(State.CalculateMinMax);
-            Assert.True(DateTime.Now - moved >= TimeSpan.FromSeconds(1));
+            // The timer restarts at the last step before the full travel is read, up to a step early.
+            Assert.True(DateTime.Now - moved >= TimeSpan.FromSeconds(0.99));
         }
 
         [Fact]
