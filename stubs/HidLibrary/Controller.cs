@@ -26,7 +26,7 @@ namespace HidLibrary
 
         public static bool PluggedIn
         {
-            get { return InputPath != null && File.Exists(InputPath); }
+            get { return File.Exists(InputPath); }
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace HidLibrary
             {
                 lines = File.ReadAllLines(InputPath).Where(line => line.Trim() != "").ToArray();
             }
-            catch (Exception)
+            catch (IOException)
             {
                 return null;
             }
@@ -76,7 +76,7 @@ namespace HidLibrary
             {
                 if (report[0] == 0x05)
                 {
-                    testMode = report.Length > 18 && report[15] == 'T' && report[16] == 'E' && report[17] == 'S' && report[18] == 'T';
+                    testMode = report[15] == 'T' && report[16] == 'E' && report[17] == 'S' && report[18] == 'T';
                 }
                 Log(report);
             }

@@ -41,7 +41,6 @@ namespace HidLibrary
         /// </summary>
         public bool MonitorDeviceEvents
         {
-            get { return monitor != null; }
             set
             {
                 lock (monitorSync)
@@ -124,7 +123,7 @@ namespace HidLibrary
             {
                 return Task.FromResult(false);
             }
-            Controller.WriteOutputReport(report.GetBytes());
+            Controller.WriteOutputReport(report.Bytes);
             return Task.FromResult(true);
         }
     }

@@ -23,22 +23,14 @@ namespace HidLibrary
     /// </summary>
     public class HidReport
     {
-        internal readonly byte ReportId;
+        internal readonly byte[] Bytes;
         public readonly byte[] Data;
 
         public HidReport(int reportSize, HidDeviceData deviceData)
         {
-            ReportId = deviceData.Bytes[0];
-            Data = new byte[reportSize - 1];
-            Array.Copy(deviceData.Bytes, 1, Data, 0, Math.Min(Data.Length, deviceData.Bytes.Length - 1));
-        }
-
-        internal byte[] GetBytes()
-        {
-            byte[] bytes = new byte[Data.Length + 1];
-            bytes[0] = ReportId;
-            Data.CopyTo(bytes, 1);
-            return bytes;
+            Bytes = new byte[reportSize];
+            Array.Copy(deviceData.Bytes, Bytes, Math.Min(reportSize, deviceData.Bytes.Length));
+            Data = Bytes[1..];
         }
     }
 }
