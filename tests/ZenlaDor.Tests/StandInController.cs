@@ -17,6 +17,7 @@ namespace ZenlaDor.Tests
     /// </summary>
     public abstract class StandInController : IDisposable
     {
+        protected const string Rest = "127 127 127 127";
         private static readonly string folder = Path.Combine(Path.GetTempPath(), "ZenlaDor.Tests");
         private static readonly string inputPath = Path.Combine(folder, "sticks.txt");
         private static readonly string logPath = Path.Combine(folder, "log.txt");
@@ -76,7 +77,7 @@ namespace ZenlaDor.Tests
             Unplug();
             new VantageController();
             Thread.Sleep(50);
-            Hold("127 127 127 127");
+            Hold(Rest);
             Thread.Sleep(50);
         }
     }

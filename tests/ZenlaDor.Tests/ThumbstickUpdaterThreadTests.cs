@@ -9,8 +9,8 @@ namespace ZenlaDor.Tests
 {
     public class ThumbstickUpdaterThreadTests : StandInController
     {
-        private const string Rest = "127 127 127 127";
         private static readonly byte[] Bootloader = { 0xD3, 0x43, 0x61, 0x74, 0x72, 0x69, 0x6E, 0x4D };
+        // The restart and the finishing feature reports have the same bytes.
         private static readonly byte[] Restart = { 0xD3, 0x47, 0x65, 0x6F, 0x72, 0x67, 0x65, 0x4E };
         private readonly ThumbstickUpdaterThread updater;
         private readonly List<string> results = new List<string>();
@@ -28,10 +28,10 @@ namespace ZenlaDor.Tests
         /// </summary>
         private static string[] Travel(int leftCentre, int rightCentre, int radiusX, int radiusY)
         {
+            Func<int, int, double, int> at = (centre, radius, f) => Math.Clamp((int)Math.Round(centre + radius * f), 0, 255);
             return Enumerable.Range(0, 36).Select(step =>
             {
                 double angle = step * Math.PI / 18;
-                Func<int, int, double, int> at = (centre, radius, f) => Math.Clamp((int)Math.Round(centre + radius * f), 0, 255);
                 return string.Join(" ", at(leftCentre, radiusX, Math.Cos(angle)), at(leftCentre, radiusY, Math.Sin(angle)),
                     at(rightCentre, radiusX, Math.Cos(angle)), at(rightCentre, radiusY, Math.Sin(angle)));
             }).ToArray();

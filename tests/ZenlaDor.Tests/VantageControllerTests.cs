@@ -43,7 +43,7 @@ namespace ZenlaDor.Tests
         [Fact]
         public void SetControllerDataSendsOutputReportFive()
         {
-            Hold("127 127 127 127");
+            Hold(Rest);
             VantageController controller = new VantageController();
             SetLightBar(controller, false);
             SetLightBar(controller, true);
@@ -65,7 +65,7 @@ namespace ZenlaDor.Tests
             Assert.False(absent.SendFeature(new byte[] { 0x30, 1 }));
             Assert.False(absent.SendFeature(ref request));
 
-            Hold("127 127 127 127");
+            Hold(Rest);
             VantageController controller = new VantageController();
             Assert.True(controller.SendFeature(new byte[] { 0x30, 1, 2, 3 }));
             Assert.True(controller.SendFeature(ref request));
@@ -76,7 +76,7 @@ namespace ZenlaDor.Tests
         [Fact]
         public void StopCloseAndDestroyEndTheReports()
         {
-            Hold("127 127 127 127");
+            Hold(Rest);
             VantageController stopped = new VantageController();
             int count = 0;
             stopped.OnButtonChanged += (sender, args) => count++;
