@@ -74,12 +74,13 @@ namespace VantageLibrary
         }
 
         /// <summary>
-        /// Event handlers are attached again to whatever device is found, without detaching from
-        /// the previous one.
+        /// The device held so far is released first, then event handlers are attached to whatever
+        /// device is found.
         /// </summary>
         public void ReOpen()
         {
             int productId = 0x7725;
+            Destroy();
             _device = HidDevices.Enumerate(0x2E95, productId).FirstOrDefault();
             if (_device != null)
             {
@@ -109,7 +110,7 @@ namespace VantageLibrary
 
         /// <summary>
         /// Each completed read queues the next, so reports arrive as a chain that ends only when
-        /// Stop is set or the device goes away.
+        /// Stop is set or the device goes away; a read that failed or timed out is not decoded.
         /// </summary>
         private void OnReport(HidReport report)
         {
@@ -120,7 +121,7 @@ namespace VantageLibrary
 
             // Decoding happens only when someone listens; unheard reports are dropped but reading
             // continues.
-            if (OnButtonChanged != null)
+            if (OnButtonChanged != null && report.ReadStatus == HidDeviceData.ReadStatus.Success)
             {
                 VantageInputReport inputReport = VantageInputReport.fromByteArray(report.Data);
                 inputReport.ProcessData();
@@ -128,11 +129,12 @@ namespace VantageLibrary
             }
             if (stopReports == false)
             {
-                if (_device != null)
+                HidDevice device = _device;
+                if (device != null && report.ReadStatus != HidDeviceData.ReadStatus.NotConnected)
                 {
                     // Stopping is cooperative: the next read is simply not queued, and
                     // reportsStopped marks that the chain has ended.
-                    _device.ReadReport(OnReport, 1);
+                    device.ReadReport(OnReport, 1);
                 }
             }
             else
@@ -146,6 +148,10 @@ namespace VantageLibrary
         /// </summary>
         public void Destroy()
         {
+            if (_device == null)
+            {
+                return;
+            }
             _device.MonitorDeviceEvents = false;
             _device.CloseDevice();
             _device.Dispose();
@@ -157,6 +163,10 @@ namespace VantageLibrary
         /// </summary>
         public void Close()
         {
+            if (_device == null)
+            {
+                return;
+            }
             _device.CloseDevice();
             _device.Dispose();
         }
@@ -360,7 +370,8 @@ namespace VantageLibrary
         }
         /// <summary>
         /// Builds output report 0x05 (32 bytes) and sends it asynchronously; nothing is sent when
-        /// the device is missing or disconnected.
+        /// the device is missing or disconnected. The volumes go in bytes 19-22, in the order of
+        /// their enable bits: left headphone, right headphone, mic, speaker.
         /// </summary>
         public void SetControllerData(byte bRed, byte bGreen, byte bBlue, bool bLightbarFlag,
             byte bSmallRumble, byte bLargeRumble, bool bVibrationEnable,
@@ -376,7 +387,7 @@ namespace VantageLibrary
             // Bit 7 speaker, 6 mic, 5 right headphone, 4 left headphone, 1 lightbar, 0 vibration;
             // bits 2 and 3 stay clear.
             outputReport[1] = (byte)((Convert.ToByte(speakerEnable) << 7) | (Convert.ToByte(micEnable) << 6) | (Convert.ToByte(headphoneRightEnable) << 5) | (Convert.ToByte(headphoneLeftEnable) << 4) | (Convert.ToByte(bLightbarFlag) << 1) | (Convert.ToByte(bVibrationEnable)));
-            outputReport[2] = (byte)0x00; // Headphone LED and mic volume
+            outputReport[2] = (byte)0x00; // Headphone LED
             outputReport[3] = (byte)0x00; // Miscellaneous
             outputReport[4] = bSmallRumble; // unsigned 0-255 small motor
             outputReport[5] = bLargeRumble; // Byte 3 - Large rumble motor
@@ -405,6 +416,10 @@ namespace VantageLibrary
                 outputReport[17] = 0; // Byte 17
                 outputReport[18] = 0; // Byte 18
             }
+            outputReport[19] = headPhoneLeftValue;
+            outputReport[20] = headPhoneRightValue;
+            outputReport[21] = micValue;
+            outputReport[22] = speakerValue;
             HidDeviceData hidDeviceData = new HidDeviceData(outputReport, HidDeviceData.ReadStatus.Success);
             HidReport hidReport = new HidReport(32, hidDeviceData);
             if (_device != null && _device.IsConnected)

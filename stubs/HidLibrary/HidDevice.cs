@@ -85,24 +85,38 @@ namespace HidLibrary
         }
 
         /// <summary>
-        /// Completes a few milliseconds later on another thread with the next input report. A
-        /// read on a device that is closed, disposed or unplugged never completes.
+        /// Completes a few milliseconds later on another thread with the next input report. A read
+        /// with a timeout ends WaitTimedOut when there is no report to send, and a read on an
+        /// unplugged device ends NotConnected, both zero-filled. A read on a device that is closed
+        /// or disposed never completes.
         /// </summary>
         public void ReadReport(Action<HidReport> callback, int timeout)
         {
             Task.Run(async () =>
             {
+                HidDeviceData.ReadStatus status = HidDeviceData.ReadStatus.Success;
                 byte[] report = null;
-                while (report == null)
+                while (report == null && status == HidDeviceData.ReadStatus.Success)
                 {
                     await Task.Delay(4);
-                    if (!isOpen || !IsConnected)
+                    if (!isOpen)
                     {
                         return;
                     }
-                    report = Controller.NextInputReport();
+                    if (!IsConnected)
+                    {
+                        status = HidDeviceData.ReadStatus.NotConnected;
+                    }
+                    else
+                    {
+                        report = Controller.NextInputReport();
+                        if (report == null && timeout > 0)
+                        {
+                            status = HidDeviceData.ReadStatus.WaitTimedOut;
+                        }
+                    }
                 }
-                callback(new HidReport(report.Length, new HidDeviceData(report, HidDeviceData.ReadStatus.Success)));
+                callback(new HidReport(64, new HidDeviceData(report ?? new byte[64], status)));
             });
         }
 

@@ -7,14 +7,18 @@ namespace HidLibrary
     {
         public enum ReadStatus
         {
-            Success
+            Success,
+            WaitTimedOut,
+            NotConnected
         }
 
         internal readonly byte[] Bytes;
+        internal readonly ReadStatus Status;
 
         public HidDeviceData(byte[] data, ReadStatus status)
         {
             Bytes = data;
+            Status = status;
         }
     }
 
@@ -25,12 +29,14 @@ namespace HidLibrary
     {
         internal readonly byte[] Bytes;
         public readonly byte[] Data;
+        public readonly HidDeviceData.ReadStatus ReadStatus;
 
         public HidReport(int reportSize, HidDeviceData deviceData)
         {
             Bytes = new byte[reportSize];
             Array.Copy(deviceData.Bytes, Bytes, Math.Min(reportSize, deviceData.Bytes.Length));
             Data = Bytes[1..];
+            ReadStatus = deviceData.Status;
         }
     }
 }

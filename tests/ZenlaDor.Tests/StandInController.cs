@@ -22,6 +22,15 @@ namespace ZenlaDor.Tests
         private static readonly string inputPath = Path.Combine(folder, "sticks.txt");
         private static readonly string logPath = Path.Combine(folder, "log.txt");
 
+        /// <summary>
+        /// The tests wait on pool threads, as does the runner; more of them keep the stand-in's
+        /// reads and plug checks from queueing behind those waits.
+        /// </summary>
+        static StandInController()
+        {
+            ThreadPool.SetMinThreads(8, 8);
+        }
+
         protected StandInController()
         {
             Directory.CreateDirectory(folder);

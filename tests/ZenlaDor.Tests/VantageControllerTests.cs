@@ -51,6 +51,7 @@ namespace ZenlaDor.Tests
             byte[][] reports = Log().ToArray();
             byte[] expected = new byte[32];
             new byte[] { 0x05, 0x93, 0, 0, 4, 5, 1, 2, 3 }.CopyTo(expected, 0);
+            new byte[] { 6, 7, 9, 8 }.CopyTo(expected, 19);
             Assert.Equal(expected, reports[0]);
             "TEST"u8.ToArray().CopyTo(expected, 15);
             Assert.Equal(expected, reports[1]);
@@ -76,6 +77,11 @@ namespace ZenlaDor.Tests
         [Fact]
         public void StopCloseAndDestroyEndTheReports()
         {
+            Unplug();
+            VantageController absent = new VantageController();
+            absent.Close();
+            absent.Destroy();
+
             Hold(Rest);
             VantageController stopped = new VantageController();
             int count = 0;
@@ -112,13 +118,29 @@ namespace ZenlaDor.Tests
             Hold("1 2 3 4");
             VantageController controller = new VantageController();
             byte leftX = 0;
-            controller.OnButtonChanged += (sender, args) => leftX = args.Buttons.LeftStickX;
+            int count = 0;
+            controller.OnButtonChanged += (sender, args) => { leftX = args.Buttons.LeftStickX; count++; };
             WaitFor(() => leftX == 1);
+            int before = CountFor(() => count);
+
+            // With nothing to send, the reads time out and raise nothing.
+            Hold();
+            Thread.Sleep(100);
+            Assert.Equal(1, leftX);
 
             Unplug();
             Thread.Sleep(100);
             Hold("9 2 3 4");
             WaitFor(() => leftX == 9);
+            // One read chain goes on, not the old one and a new one beside it.
+            Assert.True(CountFor(() => count) < before * 1.5);
+        }
+
+        private static int CountFor(System.Func<int> count)
+        {
+            int start = count();
+            Thread.Sleep(300);
+            return count() - start;
         }
 
         [Fact]
