@@ -302,10 +302,10 @@ namespace ZenlaDor
                     result = ProcesssPsKey46();
                     break;
                 case UpdaterState.BlankingWaitForBootloader:
-                    ProcessBlankingWaitForBootloader();
+                    result = ProcessBlankingWaitForBootloader();
                     break;
                 case UpdaterState.BlankingWaitingForController:
-                    ProcessBlankingWaitingForController();
+                    result = ProcessBlankingWaitingForController();
                     break;
                 case UpdaterState.BlankPsKey:
                     result = ProcesssBlankPsKey();
@@ -631,10 +631,11 @@ namespace ZenlaDor
             m_finishCenterCapture = false;
             resent = false;
 
-            // The input handler is attached only once the device is present. Each pass through
-            // this branch adds another subscription.
+            // The input handler is attached only once the device is present. The one from an
+            // earlier pass is taken off first, so it is attached once.
             if (Vantage.isAttached())
             {
+                Vantage.OnButtonChanged -= new VantageButtonChangedEventHandler(Vantage_OnButtonChanged);
                 Vantage.OnButtonChanged += new VantageButtonChangedEventHandler(Vantage_OnButtonChanged);
                 SetState(UpdaterState.PlaceIntoTestMode);
                 result = "SearchingForController,Found RALSARO Controller";
@@ -2387,9 +2388,10 @@ namespace ZenlaDor
                         {
                             hex += item + ",";
                         }
+                        string sent = "Sent PsKey: " + psIndex + " - " + hex;
                         psIndex = 0;
                         resent = true;
-                        return "Sent PsKey: " + psIndex + " - " + hex;
+                        return sent;
                     }
                     else if (psIndex == 15)
                     {
@@ -2405,7 +2407,7 @@ namespace ZenlaDor
                         {
                             hex += item + ",";
                         }
-                        return "Sent PsKey: " + psIndex + " - " + hex;
+                        return "Sent PsKey: " + (psIndex - 1) + " - " + hex;
                     }
                 }
                 else
