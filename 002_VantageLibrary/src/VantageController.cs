@@ -177,9 +177,10 @@ namespace VantageLibrary
         private void DeviceAttachedHandler()
         {
             _attached = true;
-            if (_device != null)
+            HidDevice device = _device;
+            if (device != null)
             {
-                _device.ReadReport(OnReport);
+                device.ReadReport(OnReport);
             }
         }
 
