@@ -107,9 +107,7 @@ namespace ZenlaDor.Tests
         private static void AssertNoMoreReports(System.Func<int> count)
         {
             Thread.Sleep(30);
-            int before = count();
-            Thread.Sleep(100);
-            Assert.Equal(before, count());
+            Assert.Equal(0, CountFor(count, 100));
         }
 
         [Fact]
@@ -121,7 +119,7 @@ namespace ZenlaDor.Tests
             int count = 0;
             controller.OnButtonChanged += (sender, args) => { leftX = args.Buttons.LeftStickX; count++; };
             WaitFor(() => leftX == 1);
-            int before = CountFor(() => count);
+            int before = CountFor(() => count, 300);
 
             // With nothing to send, the reads time out and raise nothing.
             Hold();
@@ -133,13 +131,13 @@ namespace ZenlaDor.Tests
             Hold("9 2 3 4");
             WaitFor(() => leftX == 9);
             // One read chain goes on, not the old one and a new one beside it.
-            Assert.True(CountFor(() => count) < before * 1.5);
+            Assert.True(CountFor(() => count, 300) < before * 1.5);
         }
 
-        private static int CountFor(System.Func<int> count)
+        private static int CountFor(System.Func<int> count, int milliseconds)
         {
             int start = count();
-            Thread.Sleep(300);
+            Thread.Sleep(milliseconds);
             return count() - start;
         }
 
